@@ -29,7 +29,7 @@ public static class LoadingScreenPatch
     private static bool tipChanged = false;     // подсказка уже заменена
     private static Transform currentLoadingScreen = null;
     private static Hud currentHud = null;
-    private static System.Random Random = new System.Random();
+    private static System.Random random = new System.Random();
 
     private static void Postfix(Hud __instance)
     {
@@ -108,7 +108,7 @@ public static class LoadingScreenPatch
         files.AddRange(Directory.GetFiles(imagesFolder, "*.jpeg"));
         if (files.Count == 0) return;
 
-        string chosenFile = files[Random.Next(files.Count)];
+        string chosenFile = files[random.Next(files.Count)];
 
         try
         {
@@ -257,7 +257,7 @@ public static class LoadingScreenPatch
 
             if (validTips.Count == 0) return "";
 
-            return validTips[Random.Next(validTips.Count)];
+            return validTips[random.Next(validTips.Count)];
         }
         catch
         {
