@@ -154,8 +154,7 @@ public static class LoadingScreenPatch
             if (loadImageMethod == null) return;
 
             // Вызываем метод (если их 3 параметра, передаём false)
-            System.Reflection.ParameterInfo[] blurParams = loadImageMethod.GetParameters();
-            if (blurParams.Length == 3)
+            if (loadImageMethod.GetParameters().Length == 3)
             {
                 loadImageMethod.Invoke(null, new object[] { texture, fileData, false });
             }
