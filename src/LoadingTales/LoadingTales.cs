@@ -179,8 +179,8 @@ public static class LoadingScreenPatch
 
             // ВАЖНО: разворачиваем фон на ВЕСЬ экран (загрузку)
             RectTransform rt = originalImage.rectTransform;
-            rt.anchorMin = new Vector2(0f, 0f);
-            rt.anchorMax = new Vector2(1f, 1f);
+            rt.anchorMin = Vector2.zero;
+            rt.anchorMax = Vector2.one;
             rt.offsetMin = Vector2.zero;
             rt.offsetMax = Vector2.zero;
             rt.anchoredPosition = Vector2.zero;
