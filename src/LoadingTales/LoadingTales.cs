@@ -363,7 +363,7 @@ public class LoadingScreenZoom : MonoBehaviour
     {
         if (rectTransform == null) return;
         
-        // Этап 1: Ждём, пока пройдёт 1 кадр
+        // Ждём, пока пройдёт 1 кадр
         if (waitingForStart)
         {
             waitFrames--;
